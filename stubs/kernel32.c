@@ -76,7 +76,7 @@ static uint32_t attributes(const struct stat *status)
     return status->st_mode & 0222 ? 0x80 : 0x1;
 }
 
-static char *utf8(const uint16_t *text)
+static char *linux_path(const uint16_t *text)
 {
     size_t length = 0;
     while (text[length])
@@ -130,7 +130,7 @@ static size_t utf16(const unsigned char *text, uint16_t *out, size_t size)
 intptr_t CreateFile(const uint16_t *name, uint32_t access, uint32_t share, void *security,
     uint32_t creation, uint32_t flags, void *template)
 {
-    char *path = utf8(name);
+    char *path = linux_path(name);
     int fd = open(path, O_PATH | O_CLOEXEC | (flags & 0x00200000 ? O_NOFOLLOW : 0));
     if (fd < 0)
     {
@@ -233,7 +233,7 @@ uint32_t GetFinalPathNameByHandle(intptr_t handle, uint16_t *buffer, uint32_t si
 
 int CreateDirectory(const uint16_t *name, void *security)
 {
-    char *path = utf8(name);
+    char *path = linux_path(name);
     int result = mkdir(path, 0777), error = errno;
     free(path);
     return result == 0 ? 1 : fail(windows_error(error));
@@ -269,7 +269,7 @@ int FindClose(intptr_t handle)
 
 intptr_t FindFirstFile(const uint16_t *pattern, struct find_data *data)
 {
-    char *path = utf8(pattern), *slash = strrchr(path, '/');
+    char *path = linux_path(pattern), *slash = strrchr(path, '/');
     if (slash)
         *slash = 0;
     struct search *search = malloc(sizeof *search + strlen(path) + 1);

@@ -167,7 +167,7 @@ int close(int fd)
     if (closed)
     {
         *link = closed->next;
-        struct handle *other = handles;
+        struct handle *other = closed->pending ? handles : NULL;
         while (other && (other->device != closed->device || other->inode != closed->inode))
             other = other->next;
         if (closed->pending && !other)

@@ -167,11 +167,14 @@ int close(int fd)
     if (closed)
     {
         *link = closed->next;
-        struct handle *other = closed->pending ? handles : NULL;
-        while (other && (other->device != closed->device || other->inode != closed->inode))
-            other = other->next;
-        if (closed->pending && !other)
-            unlink(closed->path);
+        if (closed->pending)
+        {
+            struct handle *other = handles;
+            while (other && (other->device != closed->device || other->inode != closed->inode))
+                other = other->next;
+            if (!other)
+                unlink(closed->path);
+        }
         free(closed->path);
         free(closed);
     }

@@ -62,7 +62,7 @@ public static class InstallDirectory
         }
 
         Information information;
-        if (!GetFileInformationByHandle(handle, out information) || (information.Attributes & 0x10 + 0x400) != 0x10)
+        if (!GetFileInformationByHandle(handle, out information) || (information.Attributes & (0x10 | 0x400)) != 0x10)
         {
             handle.Dispose();
             throw new InvalidOperationException("Expected a directory without a reparse point: " + path);
@@ -170,7 +170,7 @@ public static class InstallDirectory
                 if (data.Name == "." || data.Name == "..")
                     continue;
                 var path = directory + @"\" + data.Name;
-                if ((data.Attributes & 0x10 + 0x400) == 0x10)
+                if ((data.Attributes & (0x10 | 0x400)) == 0x10)
                 {
                     foreach (var leaf in ProgramLeaves(path))
                         yield return leaf;

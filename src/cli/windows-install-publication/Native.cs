@@ -180,9 +180,9 @@ public static class InstallDirectory
             }
             while (FindNextFile(search, out data));
 
-            int finishing = Marshal.GetLastWin32Error();
-            if (finishing != 18)
-                throw new Win32Exception(finishing, directory);
+            int error = Marshal.GetLastWin32Error();
+            if (error != 18)
+                throw new Win32Exception(error, directory);
         }
         finally { FindClose(search); }
     }
